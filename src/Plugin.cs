@@ -35,7 +35,7 @@ public class Plugin : BaseUnityPlugin
         catch (Exception e)
         {
             // every patch comes back out and the mod stays off
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
             Log.LogError($"{PluginName} could not hook into this game version; the backpack is not added. {e}");
             return;
         }
