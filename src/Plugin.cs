@@ -47,6 +47,7 @@ public class Plugin : BaseUnityPlugin
     void Update()
     {
         if (!ready) return;
+        Worn.Update();
         Placing.Update();
         PackingUp.Update();
     }

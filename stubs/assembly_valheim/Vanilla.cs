@@ -16,7 +16,7 @@ internal static class Vanilla
         { "item_stone", "Stone" }, { "item_deerhide", "Deer hide" }, { "item_flint", "Flint" }, { "item_leatherscraps", "Leather scraps" },
         { "item_coal", "Coal" }, { "item_copper", "Copper" }, { "item_bronze", "Bronze" }, { "item_iron", "Iron" },
         { "item_finewood", "Fine wood" }, { "item_weight", "Weight" }, { "item_quality", "Quality" }, { "item_durability", "Durability" },
-        { "KEY_Use", "E" }, { "KEY_AltPlace", "Shift" }, { "piece_use", "Use" }, { "hud_crafting", "Crafting" },
+        { "piece_woodwall", "Wood wall" }, { "piece_stonewall1x1", "Stone wall" }, { "KEY_Use", "E" }, { "KEY_AltPlace", "Shift" }, { "piece_use", "Use" }, { "hud_crafting", "Crafting" },
     };
 
     private static List<GameObject> prefabs;
