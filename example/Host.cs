@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -22,7 +23,8 @@ public class Host
     private readonly TextWriter output;
     public BaseUnityPlugin Plugin { get; }
     private static Player Me => Player.m_localPlayer;
-    private static string Words(string text) => Localization.instance.Localize(text);
+    // What the game shows of a text: its words, without the rich-text tags.
+    private static string Words(string text) => Regex.Replace(Localization.instance.Localize(text), "<[^>]*>", "");
 
     public Host(string configPath, TextWriter output)
     {
@@ -82,15 +84,15 @@ public class Host
                 break;
             case "show": Show(); break;
             case "tooltip":
-                ItemDrop.ItemData item = Item(rest);
+                ItemDrop.ItemData item = Item(a);
                 output.WriteLine(Words(ItemDrop.ItemData.GetTooltip(item, item.m_quality, false, Game.m_worldLevel)));
                 break;
-            case "equip": Me.UseItem(null, Item(rest), true); Frame(); break;
+            case "equip": Me.UseItem(null, Item(a), true); Frame(); break;
             case "hotbar":
                 Me.UseItem(null, Me.GetInventory().GetAllItems().First(i => i.m_gridPos.y == 0 && i.m_gridPos.x == int.Parse(a[0]) - 1), false);
                 Frame();
                 break;
-            case "drop": Me.DropItem(Me.GetInventory(), Item(rest), Item(rest).m_stack); Frame(); break;
+            case "drop": Me.DropItem(Me.GetInventory(), Item(a), Item(a).m_stack); Frame(); break;
             case "aim":
                 Vector3 target = float.TryParse(a[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float ahead)
                     ? Me.transform.position + Me.transform.rotation * new Vector3(a.Length > 1 ? Number(a[1]) : 0, 0, ahead)
@@ -162,12 +164,13 @@ public class Host
 
     private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
-    private static ItemDrop.ItemData Item(string name) =>
-        Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == name || Words(i.m_shared.m_name) == name);
+    // The first of that prefab in the bag, of that level when one is given.
+    private static ItemDrop.ItemData Item(string[] a) =>
+        Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == a[0] && (a.Length < 2 || i.m_quality == int.Parse(a[1])));
 
     // The nearest piece or item on the ground of that prefab.
     private static GameObject Nearest(string name) => Piece.s_allPieces.Select(p => p.gameObject).Concat(ItemDrop.s_instances.Select(i => i.gameObject))
-        .Where(g => g.activeInHierarchy && g.name.StartsWith(name))
+        .Where(g => g.activeInHierarchy && g.name.Replace("(Clone)", "") == name)
         .OrderBy(g => Vector3.Distance(g.transform.position, Me.transform.position)).First();
 
     private void Look(Vector3 target)
@@ -175,7 +178,7 @@ public class Host
         Me.m_lookDir = (target - Me.EyePoint()).normalized;
         Frame();
         GameObject hover = Me.GetHoverObject();
-        output.WriteLine(hover && hover.GetComponentInParent<Hoverable>() is Hoverable h ? "Hover: " + h.GetHoverText().Replace("\n", " | ")
+        output.WriteLine(hover && hover.GetComponentInParent<Hoverable>() is Hoverable h ? "Hover: " + Words(h.GetHoverText()).Replace("\n", " | ")
             : $"Aim: {Vector3.Distance(target, Me.transform.position):0.0} m away.");
     }
 

@@ -27,9 +27,10 @@ public class SettingsTests
     [Fact]
     public void ChangedSetting_AppliesAtOnce()
     {
-        string shown = World.Fresh("give ShackWorkbenchBackpack", "set Weight = 42", "set Craft cost = Wood:3", "show",
+        string shown = World.Fresh("give ShackWorkbenchBackpack", "set Weight = 42", "set Craft cost = Wood:3, Nope:2", "show",
             "walk piece_workbench", "use", "give Wood 3", "craft ShackWorkbenchBackpack", "show");
         Assert.Contains("Workbench backpack: weight 42, level 1", shown);
+        Assert.Contains("Workbench backpack craft cost: there is no item called 'Nope'.", shown);
         Assert.DoesNotContain("Wood x", shown[shown.LastIndexOf("inventory")..]);
         Assert.Equal(2, shown[shown.LastIndexOf("inventory")..].Split("Workbench backpack: weight 42").Length - 1);
     }
