@@ -79,8 +79,11 @@ public class Host
         switch (verb)
         {
             case "give":
-                ItemDrop.ItemData given = Me.GetInventory().AddItem(a[0], a.Length > 1 ? int.Parse(a[1]) : 1, a.Length > 2 ? int.Parse(a[2]) : 1, 0, 0L, "");
-                output.WriteLine(given != null ? $"Got {a[0]}." : $"No room for {a[0]}.");
+                int amount = a.Length > 1 ? int.Parse(a[1]) : 1, given = 0;
+                int stack = ObjectDB.instance.GetItemPrefab(a[0]).GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
+                while (given < amount && Me.GetInventory().AddItem(a[0], Math.Min(stack, amount - given), a.Length > 2 ? int.Parse(a[2]) : 1, 0, 0L, "") != null)
+                    given += Math.Min(stack, amount - given);
+                output.WriteLine(given > 0 ? $"Got {a[0]} x{given}." : $"No room for {a[0]}.");
                 break;
             case "show": Show(); break;
             case "tooltip":
