@@ -117,7 +117,11 @@ public class Host
                 break;
             case "turn": Me.transform.rotation = Quaternion.Euler(0, Number(a[0]), 0) * Me.transform.rotation; Frame(); break;
             case "use":
-            case "altuse": Me.Interact(Me.GetHoverObject(), false, verb == "altuse"); Frame(); break;
+            case "altuse":
+                Me.Interact(Me.GetHoverObject(), false, verb == "altuse");
+                Frame();
+                if (InventoryGui.IsVisible()) Panel();
+                break;
             case "key": Input.Press(a[0].Split('+').Select(k => Enum.Parse<KeyCode>(k, true)).ToArray()); Frame(); break;
             case "click": ZInput.Press("Attack"); Frame(); break;
             case "rclick": ZInput.Press("Block"); Frame(); break;
@@ -217,7 +221,9 @@ public class Host
             output.WriteLine($"On the back: {t.name.Replace("(Clone)", "")} on the {t.parent.name} bone, {t.childCount} model(s)");
         foreach (Piece p in Piece.s_allPieces.Where(p => p.GetCreator() != 0))
             output.WriteLine($"Placed: {Words(p.m_name)} at {p.transform.position}, facing {p.transform.rotation.eulerAngles.y:0.#}°"
-                + (p.GetComponent<CraftingStation>() is CraftingStation s && s ? $", level {s.GetLevel()}" : ""));
+                + (p.GetComponent<CraftingStation>() is CraftingStation s && s ? $", level {s.GetLevel()}, stations: "
+                    + string.Join(" + ", p.GetComponents<CraftingStation>().Select(c => Words(c.m_name))) + ", models: "
+                    + string.Join(", ", p.transform.Cast<Transform>().Where(t => t.GetComponentInChildren<MeshRenderer>()).Select(t => t.name)) : ""));
         foreach (ItemDrop d in ItemDrop.s_instances)
             output.WriteLine($"On the ground: {Words(d.GetHoverName())}, level {d.m_itemData.m_quality}, " +
                 $"durability {d.m_itemData.m_durability:0.#}, {Vector3.Distance(d.transform.position, Me.transform.position):0.0} m away");

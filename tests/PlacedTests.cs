@@ -15,21 +15,22 @@ public class PlacedTests
         string placed = World.Play("key U", "scroll 1", "click", "show");
         Assert.Contains("Ghost: Workbench backpack at (0, 0, 3), facing 22.5°\n", placed);
         Assert.Contains("inventory, weight 0:\nStation: none", placed);
-        Assert.Contains("Placed: Workbench backpack at (0, 0, 3), facing 22.5°, level 3\n", placed);
+        Assert.Contains("Placed: Workbench backpack at (0, 0, 3), facing 22.5°, level 3, stations: Workbench, models: scaled\n", placed);
     }
 
     [Fact]
     public void ForgePack_GoesDownBesideTheBench_UnlessBroken()
     {
         string both = World.Fresh("give ShackWorkbenchBackpack 1 2", "give ShackForgeBackpack 1 3", "key U", "aim 3", "click", "show");
-        Assert.Contains("Placed: Workbench backpack at (0, 0, 3), facing 0°, level 2\nPlaced: Forge backpack at (-1.25, 0, 3), facing 0°, level 3\n", both);
+        Assert.Contains("Placed: Workbench backpack at (0, 0, 3), facing 0°, level 2, stations: Workbench, models: scaled\n"
+            + "Placed: Forge backpack at (-1.25, 0, 3), facing 0°, level 3, stations: Forge, models: scaled\n", both);
 
         // crafting at the set-down forge wears it out; packed up, it stays in the bag
         string broken = World.Play("set Wear per use = 1000", "walk 1.5", "aim piece_shack_forge_backpack", "use", "give Stone 4", "give Coal 4",
             "give Wood 10", "give Copper 6", "craft ShackForgeBackpack", "tab", "drop ShackForgeBackpack 1", "aim piece_shack_forge_backpack", "altuse", "wait 1.5", "walk -1.5", "key U", "aim 3", "click", "show");
         Assert.Contains("[Center] The Forge backpack is broken, so it stays in your bag: repair it at a forge", broken);
         Assert.Contains("  Forge backpack: weight 30, level 3, durability 0/200\n", broken);
-        Assert.Contains("Placed: Workbench backpack at (0, 0, 3), facing 0°, level 2\n", broken);
+        Assert.Contains("Placed: Workbench backpack at (0, 0, 3), facing 0°, level 2,", broken);
         Assert.DoesNotContain("Placed: Forge", broken);
     }
 
