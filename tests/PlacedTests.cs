@@ -19,6 +19,16 @@ public class PlacedTests
     }
 
     [Fact]
+    public void SetDown_FromTheHotbar_OrAKeyThatIncludesAlt()
+    {
+        Assert.Contains("Ghost: Workbench backpack at (0, 0, 3)", World.Fresh("give ShackWorkbenchBackpack", "give ShackForgeBackpack", "aim 3", "hotbar 1"));
+        Assert.DoesNotContain("Ghost", World.Play("hotbar 1", "aim 3"));
+        Assert.Contains("[Center] The Forge backpack goes down with a Workbench backpack: set that down",
+            World.Play("drop ShackWorkbenchBackpack", "hotbar 2"));
+        Assert.Contains("Ghost", World.Fresh("give ShackWorkbenchBackpack", "set Set down key = U + LeftAlt", "key LeftAlt+U", "aim 3"));
+    }
+
+    [Fact]
     public void ForgePack_GoesDownBesideTheBench_UnlessBroken()
     {
         string both = World.Fresh("give ShackWorkbenchBackpack 1 2", "give ShackForgeBackpack 1 3", "key U", "aim 3", "click", "show");

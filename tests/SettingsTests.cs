@@ -25,6 +25,15 @@ public class SettingsTests
     }
 
     [Fact]
+    public void CraftCostWithNothingUsable_CostsTenWood()
+    {
+        string shown = World.Fresh("set Craft cost = Wood, Stone:x, Flint:-2, Nope:1", "walk piece_workbench", "use", "give Wood 10",
+            "craft ShackWorkbenchBackpack", "show");
+        Assert.Contains("there is no item called 'Nope'", shown);
+        Assert.Contains("inventory, weight 30:\n  Workbench backpack: weight 30, level 1", shown);
+    }
+
+    [Fact]
     public void ChangedSetting_AppliesAtOnce()
     {
         string shown = World.Fresh("give ShackWorkbenchBackpack", "set Weight = 42", "set Craft cost = Wood:3, Nope:2", "show",

@@ -24,8 +24,19 @@ public class WornTests
         Assert.DoesNotContain("Built", off);
 
         string broken = World.Play("set Build while worn = true", "set Wear per use = 1000", "give Wood 10", "give DeerHide 2", "tab", "craft ShackWorkbenchBackpack",
-            "tab", "tab", "aim 21 4", "build wood_wall");
+            "tab", "tab", "aim 21 4", "build wood_wall", "tab", "key U", "aim 3");
         Assert.Contains("[Center] The Workbench backpack is broken: repair it at a workbench\nCrafting at: Crafting (icons: )\nRecipes: \n", broken);
         Assert.DoesNotContain("Built", broken);
+        Assert.DoesNotContain("Ghost", broken);
+        Assert.Equal(2, broken.Split("The Workbench backpack is broken").Length - 1);
+    }
+
+    [Fact]
+    public void TakingThePackOff_TakesItsStationAway()
+    {
+        string off = World.Fresh("give ShackWorkbenchBackpack", "equip ShackWorkbenchBackpack", "equip ShackWorkbenchBackpack", "tab", "tab",
+            "give Wood 2", "aim 21", "build wood_wall");
+        Assert.Contains("Crafting at: Crafting (icons: )", off);
+        Assert.Contains("$msg_missingstation", off);
     }
 }

@@ -91,7 +91,7 @@ public class Player : Humanoid
 
     public class MinorActionData
     {
-        public float m_duration, m_time;
+        public float m_duration;
         public string m_progressText = "";
     }
 

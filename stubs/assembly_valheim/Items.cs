@@ -117,7 +117,6 @@ public class Inventory
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public float GetTotalWeight() => m_totalWeight;
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
 
     private Vector2i? EmptySlot()
     {
