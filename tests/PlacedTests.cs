@@ -11,8 +11,10 @@ public class PlacedTests
         string blocked = World.Play("key U", "aim 0", "click");
         Assert.Contains("Ghost: Workbench backpack at (0, 0, 0), facing 0°, can't go there\n[Center] $msg_blocked\n", blocked);
         Assert.DoesNotContain("Ghost", World.Play("rclick", "aim 3"));
+        // on the face of a wall
+        Assert.Contains("[Center] Too steep to set it down", World.Play("give Wood 2", "aim 6", "build wood_wall", "key U", "aim 9", "click"));
 
-        string placed = World.Play("key U", "scroll 1", "click", "show");
+        string placed = World.Play("aim 3", "scroll 1", "click", "show");
         Assert.Contains("Ghost: Workbench backpack at (0, 0, 3), facing 22.5°\n", placed);
         Assert.Contains("inventory, weight 0:\nStation: none", placed);
         Assert.Contains("Placed: Workbench backpack at (0, 0, 3), facing 22.5°, level 3, stations: Workbench, models: scaled\n", placed);
