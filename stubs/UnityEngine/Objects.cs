@@ -23,11 +23,8 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T copy = Copy(original, null, t => t.SetPositionAndRotation(position, rotation));
-            return copy;
-        }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+            Copy(original, null, t => t.SetPositionAndRotation(position, rotation));
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays = false) where T : Object =>
             Copy(original, parent, null);
@@ -93,22 +90,19 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => DestroyImmediate(obj);
 
+        // As in Unity, every part is still there during OnDestroy; then all of it is gone.
         public static void DestroyImmediate(Object obj)
         {
             if (!obj) return;
-            if (obj is GameObject go)
+            Component[] parts = obj is GameObject go ? go.GetComponentsInChildren<Component>(true) : new[] { (Component)obj };
+            foreach (MonoBehaviour mb in parts.OfType<MonoBehaviour>().Where(m => m.awoken)) Loop.Call(mb, "OnDestroy");
+            foreach (Component c in parts)
             {
-                foreach (Transform child in go.transform.children.ToList()) DestroyImmediate(child.gameObject);
-                foreach (Component c in go.components.ToList()) DestroyImmediate(c);
-                go.transform.SetParent(null, false);
-                GameObject.all.Remove(go);
+                c.dead = true;
+                if (obj is Component) c.gameObject.components.Remove(c);
+                else if (GameObject.all.Remove(c.gameObject)) c.gameObject.dead = true;
             }
-            else if (obj is Component c)
-            {
-                if (c is MonoBehaviour mb && mb.awoken) Loop.Call(mb, "OnDestroy");
-                if (c is not Transform) c.gameObject.components.Remove(c);
-            }
-            obj.dead = true;
+            if (obj is GameObject root) root.transform.SetParent(null, false);
         }
 
         public static void DontDestroyOnLoad(Object target) { }
@@ -135,8 +129,6 @@ namespace UnityEngine
         }
 
         internal void SetTransform(Transform t) => transform = t;
-
-        public static GameObject Find(string name) => all.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
 
         public bool activeInHierarchy => activeSelf && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
 
