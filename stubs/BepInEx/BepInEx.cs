@@ -82,13 +82,11 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
     }
 
@@ -131,11 +129,7 @@ namespace BepInEx.Configuration
         public ConfigDefinition(string section, string key) { Section = section; Key = key; }
     }
 
-    public class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-    }
+    public class SettingChangedEventArgs : EventArgs { }
 
     public abstract class ConfigEntryBase
     {
@@ -163,7 +157,7 @@ namespace BepInEx.Configuration
                 value = Description.AcceptableValues?.Clamp(value) ?? value;
                 if (Equals(value, this.value)) return;
                 this.value = value;
-                ConfigFile.Changed(this);
+                ConfigFile.Changed();
             }
         }
 
@@ -221,10 +215,10 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        internal void Changed(ConfigEntryBase entry)
+        internal void Changed()
         {
             Save();
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
         }
 
         public void Save()
