@@ -80,7 +80,8 @@ public class Host
         {
             case "give":
                 int amount = a.Length > 1 ? int.Parse(a[1]) : 1, given = 0;
-                int stack = ObjectDB.instance.GetItemPrefab(a[0]).GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
+                int stack = (ObjectDB.instance.GetItemPrefab(a[0]) ?? throw new ArgumentException($"The game has no item called {a[0]}."))
+                    .GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
                 while (given < amount && Me.GetInventory().AddItem(a[0], Math.Min(stack, amount - given), a.Length > 2 ? int.Parse(a[2]) : 1, 0, 0L, "") != null)
                     given += Math.Min(stack, amount - given);
                 output.WriteLine(given > 0 ? $"Got {a[0]} x{given}." : $"No room for {a[0]}.");
@@ -142,7 +143,8 @@ public class Host
                 break;
             case "repair": InventoryGui.instance.RepairOneItem(); Frame(); break;
             case "build":
-                if (Me.BuildPiece(ZNetScene.instance.GetPrefab(a[0]).GetComponent<Piece>(), Quaternion.Euler(0, a.Length > 1 ? Number(a[1]) : 0, 0)))
+                if (Me.BuildPiece(ZNetScene.instance.GetPrefab(a[0])?.GetComponent<Piece>() ?? throw new ArgumentException($"The game has no piece called {a[0]}."),
+                    Quaternion.Euler(0, a.Length > 1 ? Number(a[1]) : 0, 0)))
                     output.WriteLine($"Built {a[0]}.");
                 Frame();
                 break;
