@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using UnityEngine;
 

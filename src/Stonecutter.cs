@@ -1,8 +1,5 @@
-using System.IO;
 using System.Linq;
-using BepInEx;
 using HarmonyLib;
-using Jotunn.Extensions;
 using UnityEngine;
 
 namespace CysaLia.WorkbenchPack;

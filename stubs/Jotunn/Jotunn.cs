@@ -34,11 +34,6 @@ namespace Jotunn.Utils
     }
 }
 
-namespace Jotunn.Extensions
-{
-    internal static class None { }
-}
-
 namespace Jotunn.Configs
 {
     public class ConfigurationManagerAttributes
