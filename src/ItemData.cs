@@ -42,9 +42,9 @@ internal static class ItemData_Weight
     // every level. Each instance starts at its real level's maximum, and from
     // then on it keeps whatever durability it has, as every other item's does.
     var max = Content.MaxDurability(item.m_quality, forge);
-    if (item.m_customData != null && !item.m_customData.ContainsKey("cysalia.bench.v"))
+    if (item.m_customData != null && !item.m_customData.ContainsKey(Content.SeenData))
     {
-      item.m_customData["cysalia.bench.v"] = "1";
+      item.m_customData[Content.SeenData] = "1";
       item.m_durability = max;
     }
   }
@@ -95,7 +95,7 @@ internal static class ItemData_GetTooltip
 {
   private static void Postfix(ItemDrop.ItemData item, int qualityLevel, ref string __result)
   {
-    if (Content.IsOurs(item)) __result += Content.Tooltip(Mathf.Clamp(qualityLevel, 1, 5), Content.HasCutter(item));
-    else if (Content.IsForge(item)) __result += Content.ForgeTooltip(Mathf.Clamp(qualityLevel, 1, 7));
+    if (Content.IsOurs(item)) __result += Content.Tooltip(Mathf.Clamp(qualityLevel, 1, Content.MaxLevel), Content.HasCutter(item));
+    else if (Content.IsForge(item)) __result += Content.ForgeTooltip(Mathf.Clamp(qualityLevel, 1, Content.ForgeMaxLevel));
   }
 }

@@ -44,24 +44,24 @@ namespace CysaLia.WorkbenchPack
         public bool Worn => false;
 
         public bool IsForge { get; private set; }
-        public string Token => IsForge ? "$shack_forgepack" : "$shack_benchpack";
+        public string Token => IsForge ? Content.ForgeToken : Content.Token;
         public int Level => nview && nview.IsValid()
-            ? Mathf.Clamp(nview.GetZDO().GetInt("cysalia.bench.level", 1), 1, Content.MaxLevelOf(IsForge)) : 1;
+            ? Mathf.Clamp(nview.GetZDO().GetInt(Content.LevelKey, 1), 1, Content.MaxLevelOf(IsForge)) : 1;
         public float Durability
         {
             get
             {
                 float max = Content.MaxDurability(Level, IsForge);
                 float r = nview && nview.IsValid()
-                    ? nview.GetZDO().GetFloat("cysalia.bench.durability", -1f) : -1f;
+                    ? nview.GetZDO().GetFloat(Content.DurabilityKey, -1f) : -1f;
                 return r < 0f ? max : Mathf.Min(r, max);
             }
         }
         public bool Broken => Durability <= 0f;
         public bool HasCutter => IsForge == false && nview && nview.IsValid()
-            && nview.GetZDO().GetBool("cysalia.bench.stonecutter");       // never on a forge
+            && nview.GetZDO().GetBool(Content.CutterKey);       // never on a forge
 
-        private long Pair => nview && nview.IsValid() ? nview.GetZDO().GetLong("cysalia.bench.pair") : 0;
+        private long Pair => nview && nview.IsValid() ? nview.GetZDO().GetLong(Content.PairKey) : 0;
 
         // ------------------------------------------------------------------
         private void Awake()
@@ -70,7 +70,7 @@ namespace CysaLia.WorkbenchPack
             piece = GetComponent<Piece>();
             station = GetComponent<CraftingStation>();
 
-            IsForge = piece && piece.m_name == "$shack_forgepack";
+            IsForge = piece && piece.m_name == Content.ForgeToken;
 
             if (station) Stations.Register(station, this,
                 IsForge ? Role.Forge : Role.Workbench);
@@ -96,13 +96,13 @@ namespace CysaLia.WorkbenchPack
             Pending.Created = true;
             LastCreated = this;
             ZDO zdo = nview.GetZDO();
-            zdo.Set("cysalia.bench.level", Mathf.Clamp(Pending.Level, 1, Content.MaxLevelOf(IsForge)));
-            zdo.Set("cysalia.bench.crafterid", Pending.CrafterId);
-            zdo.Set("cysalia.bench.craftername", Pending.CrafterName ?? "");
-            zdo.Set("cysalia.bench.placer", Pending.Placer ?? "");
-            zdo.Set("cysalia.bench.durability", Mathf.Max(0f, Pending.Durability));
-            zdo.Set("cysalia.bench.stonecutter", Pending.Cutter && !IsForge);
-            if (Pending.Pair != 0) zdo.Set("cysalia.bench.pair", Pending.Pair);
+            zdo.Set(Content.LevelKey, Mathf.Clamp(Pending.Level, 1, Content.MaxLevelOf(IsForge)));
+            zdo.Set(Content.CrafterIdKey, Pending.CrafterId);
+            zdo.Set(Content.CrafterNameKey, Pending.CrafterName ?? "");
+            zdo.Set(Content.PlacerNameKey, Pending.Placer ?? "");
+            zdo.Set(Content.DurabilityKey, Mathf.Max(0f, Pending.Durability));
+            zdo.Set(Content.CutterKey, Pending.Cutter && !IsForge);
+            if (Pending.Pair != 0) zdo.Set(Content.PairKey, Pending.Pair);
         }
 
         // The bench this one was placed beside — null unless both still stand.
@@ -145,7 +145,7 @@ namespace CysaLia.WorkbenchPack
             // Only a player standing near the bench can wear it.
             if (!who || Vector3.Distance(who.transform.position, transform.position) > WearReach) return;
             float d = Mathf.Max(0f, Durability - Mathf.Clamp(amount, 0f, 1000f));
-            nview.GetZDO().Set("cysalia.bench.durability", d);
+            nview.GetZDO().Set(Content.DurabilityKey, d);
         }
 
         // ------------------------------------------------------------------
@@ -159,7 +159,7 @@ namespace CysaLia.WorkbenchPack
             if (showMessage)
             {
                 string placer = nview && nview.IsValid()
-                    ? nview.GetZDO().GetString("cysalia.bench.placer", "") : "";
+                    ? nview.GetZDO().GetString(Content.PlacerNameKey, "") : "";
                 player.Message(MessageHud.MessageType.Center,
                     string.Format(Localization.instance.Localize("$shack_benchpack_notyours"),
                         placer.Length > 0 ? placer : "?"));
@@ -199,8 +199,8 @@ namespace CysaLia.WorkbenchPack
             ZDO zdo = nview.GetZDO();
             ZPackage p = new ZPackage();
             p.Write(Level);
-            p.Write(zdo.GetLong("cysalia.bench.crafterid", 0));
-            p.Write(zdo.GetString("cysalia.bench.craftername", ""));
+            p.Write(zdo.GetLong(Content.CrafterIdKey, 0));
+            p.Write(zdo.GetString(Content.CrafterNameKey, ""));
             p.Write(transform.position);
             p.Write(Durability);
             p.Write(HasCutter);
@@ -272,9 +272,9 @@ namespace CysaLia.WorkbenchPack
             // is dropped at the player's feet rather than lost.
             Inventory inv = player.GetInventory();
             GameObject prefab = forge ? Content.ForgeItemPrefab : Content.ItemPrefab;
-            string noun = forge ? "$shack_forgepack" : "$shack_benchpack";
+            string noun = forge ? Content.ForgeToken : Content.Token;
             ItemDrop.ItemData backPack = prefab && inv.CanAddItem(prefab)
-                ? inv.AddItem(forge ? "ShackForgeBackpack" : "ShackWorkbenchBackpack", 1, level, 0, crafterId, crafterName)
+                ? inv.AddItem(forge ? Content.ForgeItemName : Content.ItemName, 1, level, 0, crafterId, crafterName)
                 : null;
             if (backPack == null)
             {
@@ -295,7 +295,7 @@ namespace CysaLia.WorkbenchPack
         {
             ZDO zdo = nview && nview.IsValid() ? nview.GetZDO() : null;
             Content.DropBackpack(transform.position + Vector3.up * 0.5f, transform.rotation,
-                Level, zdo?.GetLong("cysalia.bench.crafterid", 0) ?? 0L, zdo?.GetString("cysalia.bench.craftername", "") ?? "",
+                Level, zdo?.GetLong(Content.CrafterIdKey, 0) ?? 0L, zdo?.GetString(Content.CrafterNameKey, "") ?? "",
                 Durability, HasCutter, IsForge);
         }
 

@@ -36,13 +36,13 @@ internal static class Recipes
     {
       if (!ObjectDB.instance) return;
       amounts.Clear();
-      RebuildPack("ShackWorkbenchBackpack", ParseCost(Settings.CraftCost.Value), Content.Upgrades, 5, "Workbench");
+      RebuildPack(Content.ItemName, ParseCost(Settings.CraftCost.Value), Content.Upgrades, Content.MaxLevel, "Workbench");
       if (Content.ForgeBuildPiece)
       {
         var fCost = ParseCost(Settings.ForgeCraftCost.Value).ToList();
         if (fCost.Count == 0) fCost = Content.ForgeBuildPiece.m_resources.Where(r => r.m_resItem && r.m_amount > 0)
             .Select(r => new KeyValuePair<string, int>(r.m_resItem.name, r.m_amount)).ToList();
-        RebuildPack("ShackForgeBackpack", fCost, Content.ForgeUpgrades, 7, "Forge");
+        RebuildPack(Content.ForgeItemName, fCost, Content.ForgeUpgrades, Content.ForgeMaxLevel, "Forge");
       }
       RebuildCutter();
     }
@@ -106,7 +106,7 @@ internal static class Recipes
   private static void RebuildCutter()
   {
     var recipe = ObjectDB.instance.m_recipes
-        .FirstOrDefault(r => r && r.m_item && r.m_item.name == "ShackBenchStonecutter");
+        .FirstOrDefault(r => r && r.m_item && r.m_item.name == Content.CutterItemName);
     var prefab = Content.ItemPrefab ? Content.ItemPrefab.GetComponent<ItemDrop>() : null;
     if (!recipe || !prefab || !Content.StonecutterPiece) return;
 

@@ -47,12 +47,12 @@ internal static class Stations
   }
 
   public static float Radius(int level) =>
-      Settings.BuildRadius.Value + (Mathf.Clamp(level, 1, 5) - 1) * Settings.BuildRadiusPerLevel.Value;
+      Settings.BuildRadius.Value + (Mathf.Clamp(level, 1, Content.MaxLevel) - 1) * Settings.BuildRadiusPerLevel.Value;
 
   private static float ForgeRadius(int level)
   {
     if (!Content.Forge) return 20f;
-    return Content.Forge.m_rangeBuild + (Mathf.Clamp(level, 1, 7) - 1) * Content.Forge.m_extraRangePerLevel;
+    return Content.Forge.m_rangeBuild + (Mathf.Clamp(level, 1, Content.ForgeMaxLevel) - 1) * Content.Forge.m_extraRangePerLevel;
   }
 
   /// <summary>The crafting station the player is currently inside, if ours.</summary>

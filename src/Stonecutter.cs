@@ -53,7 +53,7 @@ internal static class Stonecutter
     private static bool Prefix(InventoryGui __instance, Player player)
     {
       var recipe = Access.CraftRecipe(__instance);
-      if (!recipe || !recipe.m_item || recipe.m_item.name != "ShackBenchStonecutter") return true;
+      if (!recipe || !recipe.m_item || recipe.m_item.name != Content.CutterItemName) return true;
       Install(player, recipe);
       return false;
     }
@@ -67,7 +67,7 @@ internal static class Stonecutter
           ? worn : inventory.GetAllItems().FirstOrDefault(i => Content.IsOurs(i) && !Content.HasCutter(i));
       if (target is null) { player.Message(MessageHud.MessageType.Center, "$shack_benchpack_cutterneed"); return; }
 
-      if (!(player.NoCostCheat() || (ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey((GlobalKeys)25))))
+      if (!(player.NoCostCheat() || (ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost))))
       {
         if (!player.HaveRequirements(recipe, false, 1, 1)) { player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return; }
         var resources = recipe.m_resources.Where(r => r.m_resItem && !Content.IsOurs(r.m_resItem.m_itemData)).ToArray();
@@ -88,7 +88,7 @@ internal static class Stonecutter
   {
     private static void Postfix(GameObject prefab, ref bool __result)
     {
-      if (!__result && prefab && prefab.name == "ShackBenchStonecutter") __result = true;
+      if (!__result && prefab && prefab.name == Content.CutterItemName) __result = true;
     }
   }
   #endregion
