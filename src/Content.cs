@@ -456,7 +456,7 @@ internal static class Content
 
     private static Bounds MeshBounds(Transform model)
     {
-        bool first = false;
+        bool any = false;
         Bounds box = default;
         foreach (MeshFilter filter in model.GetComponentsInChildren<MeshFilter>(true))
         {
@@ -467,10 +467,10 @@ internal static class Content
                 Vector3 corner = bounds.center + Vector3.Scale(bounds.extents,
                     new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                 Vector3 point = m.MultiplyPoint3x4(corner);
-                if (!first)
+                if (!any)
                 {
                     box = new Bounds(point, Vector3.zero);
-                    first = true;
+                    any = true;
                 }
                 else
                 {

@@ -15,7 +15,7 @@ internal static class Recipes
   // Per requirement: the amount at each quality level.
   private static readonly Dictionary<Piece.Requirement, int[]> amounts = new Dictionary<Piece.Requirement, int[]>();
 
-  #region MakeClean
+  #region Amounts per level
   [HarmonyPatch(typeof(Piece.Requirement), nameof(Piece.Requirement.GetAmount))]
   private static class Requirement_GetAmount
   {
