@@ -58,7 +58,7 @@ namespace CysaLia.WorkbenchPack
             }
         }
         public bool Broken => Durability <= 0f;
-        public bool HasCutter => IsForge == false && nview && nview.IsValid()
+        public bool HasCutter => !IsForge && nview && nview.IsValid()
             && nview.GetZDO().GetBool(Content.CutterKey);       // never on a forge
 
         private long Pair => nview && nview.IsValid() ? nview.GetZDO().GetLong(Content.PairKey) : 0;
@@ -208,7 +208,7 @@ namespace CysaLia.WorkbenchPack
             if (piece) piece.m_placeEffect.Create(transform.position, transform.rotation);
 
             bool senderIsHere = sender == ZDOMan.GetSessionID()
-                || System.Linq.Enumerable.Any(ZNet.instance.GetPlayerList(),
+                || ZNet.instance.GetPlayerList().Any(
                     info => info.m_characterID.UserID == sender);
             if (!senderIsHere) DropAsItem();
 
